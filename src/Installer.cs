@@ -59,7 +59,7 @@ namespace PerekupSetup
             Directory.CreateDirectory(_dir);
 
             _report(0, 0.06, "Узнаю последнюю версию…");
-            string exe = Path.Combine(_dir, "ZalreFen.exe");
+            string exe = Path.Combine(_dir, SetupConstants.ExeName);
             string tmp = exe + ".download";
             string tag = PrepareProgram(exe, tmp);
             _report(2, 0.90, tag == null ? "Оставляю установленную версию…"
@@ -69,7 +69,7 @@ namespace PerekupSetup
 
             // Деинсталлятор — копия этого же приложения:
             // по «Удалить программу» вызывается Uninstall.exe /uninstall.
-            string uni = Path.Combine(_dir, "Uninstall.exe");
+            string uni = Path.Combine(_dir, SetupConstants.UninstallerName);
             string selfExe = Application.ExecutablePath;
             if (!string.Equals(Path.GetFullPath(selfExe), Path.GetFullPath(uni),
                                StringComparison.OrdinalIgnoreCase))
@@ -81,10 +81,10 @@ namespace PerekupSetup
 
             _report(3, 0.96, "Создаю ярлыки…");
             Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),
-                "Zensadex Перекуп.lnk"), exe);
+                SetupConstants.AppName + ".lnk"), exe);
             if (_desktop)
                 Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
-                    "Zensadex Перекуп.lnk"), exe);
+                    SetupConstants.AppName + ".lnk"), exe);
 
             _report(3, 1.0, "Всё готово");
             return exe;
@@ -236,7 +236,7 @@ namespace PerekupSetup
                     string digest = Str(asset, "digest");     // "sha256:<hex>" — если GitHub его отдал
                     rel.Sha256 = (digest != null && digest.StartsWith("sha256:", StringComparison.OrdinalIgnoreCase))
                         ? digest.Substring(7).Trim().ToLowerInvariant() : null;
-                    if (string.Equals(name, "ZalreFen.exe", StringComparison.OrdinalIgnoreCase)) break;
+                    if (string.Equals(name, SetupConstants.ExeName, StringComparison.OrdinalIgnoreCase)) break;
                 }
             }
             if (string.IsNullOrEmpty(rel.Url))
@@ -381,10 +381,9 @@ namespace PerekupSetup
             string version = fv.FileMajorPart + "." + fv.FileMinorPart + "." + fv.FileBuildPart;
             long kb = new FileInfo(exe).Length / 1024 + new FileInfo(uninstaller).Length / 1024;
 
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(
-                       "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{7E1C4E2A-5B7D-4C1E-9A1F-3D6B2C8E4F10}_is1"))
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SetupConstants.RegKey))
             {
-                key.SetValue("DisplayName", "Zensadex Перекуп");
+                key.SetValue("DisplayName", SetupConstants.AppName);
                 key.SetValue("DisplayVersion", version);
                 key.SetValue("DisplayIcon", exe);
                 key.SetValue("Publisher", "Zensadex");
@@ -428,7 +427,7 @@ namespace PerekupSetup
                                 new object[] { Path.GetDirectoryName(target) });
                 ts.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc,
                                 new object[] { target + ",0" });   // иконка прямо из exe — без отдельного файла
-                ts.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { "Zensadex Перекуп" });
+                ts.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { SetupConstants.AppName });
                 ts.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
                 Marshal.ReleaseComObject(sc);
             }
@@ -439,7 +438,7 @@ namespace PerekupSetup
 
         private static void CloseRunningApp(string dir)
         {
-            foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("ZalreFen.exe")))
+            foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(SetupConstants.ExeName)))
             {
                 try
                 {
@@ -458,8 +457,7 @@ namespace PerekupSetup
         {
             try
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(
-                           "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{7E1C4E2A-5B7D-4C1E-9A1F-3D6B2C8E4F10}_is1"))
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SetupConstants.RegKey))
                 {
                     string loc = key == null ? null : key.GetValue("InstallLocation") as string;
                     return string.IsNullOrWhiteSpace(loc) ? null : loc.TrimEnd('\\');
@@ -499,11 +497,11 @@ namespace PerekupSetup
             report(0, 0.10, "Закрываю программу…");
             CloseRunningApp(dir);
             // заодно убираем и авто-обновление из планировщика
-            RunHidden("schtasks.exe", "/Delete /F /TN \"ZalreFen AutoUpdate\"", wait: true);
+            RunHidden("schtasks.exe", "/Delete /F /TN \"" + SetupConstants.AutoUpdateTask + "\"", wait: true);
             Thread.Sleep(400);
 
             report(1, 0.40, "Удаляю файлы…");
-            string exe = Path.Combine(dir, "ZalreFen.exe");
+            string exe = Path.Combine(dir, SetupConstants.ExeName);
             TryDelete(exe);                                                // сама программа
             foreach (string f in new[] { "ZalreFen.exe.old*", "ZalreFen.exe.new", "ZalreFen.exe.download", "unins000.*" })
             {
@@ -525,12 +523,11 @@ namespace PerekupSetup
 
             report(2, 0.75, "Убираю ярлыки…");
             TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),
-                                   "Zensadex Перекуп.lnk"));
+                                   SetupConstants.AppName + ".lnk"));
             TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
-                                   "Zensadex Перекуп.lnk"));
+                                   SetupConstants.AppName + ".lnk"));
 
-            try { Registry.CurrentUser.DeleteSubKeyTree(
-                      "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{7E1C4E2A-5B7D-4C1E-9A1F-3D6B2C8E4F10}_is1", false); }
+            try { Registry.CurrentUser.DeleteSubKeyTree(SetupConstants.RegKey, false); }
             catch { }
             Thread.Sleep(300);
             report(3, 1.0, "Готово");
@@ -542,7 +539,7 @@ namespace PerekupSetup
         {
             try
             {
-                string uni = Path.Combine(dir, "Uninstall.exe");
+                string uni = Path.Combine(dir, SetupConstants.UninstallerName);
                 if (!string.Equals(Path.GetFullPath(Application.ExecutablePath),
                                    Path.GetFullPath(uni), StringComparison.OrdinalIgnoreCase))
                 {

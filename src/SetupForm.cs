@@ -245,8 +245,8 @@ namespace PerekupSetup
                 // The trailing backslash is trimmed so a picked "D:\Games\" yields leaf "Games".
                 // Any leaf other than the app folder name gets that folder appended.
                 string leaf = Path.GetFileName(path.TrimEnd('\\'));
-                if (!string.Equals(leaf, "Zensadex Перекуп", StringComparison.OrdinalIgnoreCase))
-                    path = Path.Combine(path, "Zensadex Перекуп");
+                if (!string.Equals(leaf, SetupConstants.AppName, StringComparison.OrdinalIgnoreCase))
+                    path = Path.Combine(path, SetupConstants.AppName);
                 _s.InstallDir = path;
                 RefreshDir();
             }
@@ -254,7 +254,7 @@ namespace PerekupSetup
 
         private void RefreshDir()
         {
-            _s.IsUpdate = File.Exists(Path.Combine(_s.InstallDir, "ZalreFen.exe"));
+            _s.IsUpdate = File.Exists(Path.Combine(_s.InstallDir, SetupConstants.ExeName));
             _s.DirProblem = null;
             try
             {
