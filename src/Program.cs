@@ -21,8 +21,7 @@ namespace PerekupSetup
 
         public static long NeedBytes
         {
-            // 120 MiB plus this executable's own size. For a 2 MiB installer that is 125829120 +
-            // 2097152 = 127926272 bytes.
+            // 120 MiB plus this executable's own size.
             get { return 120L * 1024 * 1024 + new FileInfo(Application.ExecutablePath).Length; }
         }
         public static string DefaultDir

@@ -63,8 +63,7 @@ namespace PerekupSetup
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            // Layout is in 96-DPI units and the scale is never below 1. At 144 DPI the 880×520
-            // window becomes 1320×780.
+            // Layout is in 96-DPI units and the scale is never below 1.
             using (Graphics g = CreateGraphics()) _scale = Math.Max(1f, g.DpiX / 96f);
             ClientSize = new Size((int)Math.Round(880f * _scale), (int)Math.Round(520f * _scale));
             CenterToScreen();
@@ -100,8 +99,7 @@ namespace PerekupSetup
             if (_s.Page == Page.Installing || _s.Page == Page.Uninstalling || _s.Page == Page.Done || _s.Page == Page.UninstallDone)
             {
                 // Floor here and Ceiling for the left panel make the two repaint areas overlap at
-                // fractional scales, so no one-pixel column is left unpainted. At 1.25 scale, 575
-                // against 575.
+                // fractional scales, so no one-pixel column is left unpainted.
                 int x = (int)Math.Floor(460f * _scale);
                 Invalidate(new Rectangle(x, 0, ClientSize.Width - x, ClientSize.Height));
             }
@@ -119,8 +117,7 @@ namespace PerekupSetup
             double now = _clock.Elapsed.TotalSeconds;
             if (_s.NextSlide < 0)
             {
-                // A slide change starts 4.5 s after the last fade ended. At 0.06 per 33 ms tick a
-                // fade takes 17 ticks, about 0.56 s.
+                // A slide change starts 4.5 s after the last fade ended.
                 if (_painter.SlideCount > 1 && now - _slideShownAt > 4.5)
                 {
                     _s.NextSlide = (_s.Slide + 1) % _painter.SlideCount;
