@@ -78,10 +78,11 @@ namespace PerekupSetup.Tests
         [InlineData(false)]
         public void InstallsTheLatestReleaseOnlyWhenItsDigestMatches(bool digestMatches)
         {
-            byte[] served = Embedded().Concat(Encoding.ASCII.GetBytes("release")).ToArray();
+            byte[] embedded = Embedded();
+            byte[] served = embedded.Concat(Encoding.ASCII.GetBytes("release")).ToArray();
             string hex;
             using (var sha = SHA256.Create())
-                hex = BitConverter.ToString(sha.ComputeHash(digestMatches ? served : Embedded())).Replace("-", "").ToLowerInvariant();
+                hex = BitConverter.ToString(sha.ComputeHash(digestMatches ? served : embedded)).Replace("-", "").ToLowerInvariant();
             string root = "http://127.0.0.1:" + FreePort() + "/";
             SetupConstants.ReleaseApi = root + "latest";
             string json = "{\"tag_name\":\"v2.0.0\",\"assets\":[{\"name\":\"ZalreFen.exe\",\"browser_download_url\":\"" +
@@ -107,7 +108,7 @@ namespace PerekupSetup.Tests
             }
 
             byte[] installed = File.ReadAllBytes(Path.Combine(_dir, "ZalreFen.exe"));
-            Assert.Equal(digestMatches ? served : Embedded(), installed);
+            Assert.Equal(digestMatches ? served : embedded, installed);
             Assert.Contains(_details, d => d != null && d.StartsWith("Загрузка · "));
         }
 
